@@ -185,12 +185,13 @@ namespace PBZSaveTool.Codec
 
         /// <summary>
         /// The two parts are XORed byte by byte. Part B must be at least as long as part A, and
-        /// Transform accepts only a 32-byte result.
+        /// Transform accepts only a 32-byte result. These parts form a stand-in key, shared with the
+        /// stand-in game in stubs/PBZ.c; the game's own key is not part of this source.
         /// </summary>
         private static byte[] KeyBytes()
         {
-            byte[] a = Hex("YOUR_KEY_PART_A_HEX");
-            byte[] b = Hex("YOUR_KEY_PART_B_HEX");
+            byte[] a = Hex("ff04b8b02bfac33d3d8a653552095e813fce8938b004d5ab2533d300d5f3435b");
+            byte[] b = Hex("72d3b175c8579f0409587413a06697371d8d3897d4cd1eeb58ad3b2953d5565c");
             for (int i = 0; i < a.Length; i++) a[i] ^= b[i];
             return a;
         }
