@@ -372,4 +372,12 @@ public sealed class MainForm : Form {
     sealed class OpenAttempt { public LoadedSave Save; public SaveSnapshot Snapshot; public Exception Error; }
     sealed class SlotChoice { public string Name; public bool Continuing; public override string ToString() { return SlotLabel(Name) + (Continuing ? "  （继续游戏）" : ""); } }
 }
+
+static class Program {
+    /// <summary>
+    /// --demo opens the preview, which reads no settings and touches no file.
+    /// </summary>
+    [STAThread]
+    static void Main(string[] args) { Application.EnableVisualStyles(); Application.Run(new MainForm(Array.IndexOf(args, "--demo") >= 0)); }
+}
 }
