@@ -67,7 +67,7 @@ namespace PBZSaveTool.Tests
             {
                 form.Show();
                 PumpUntil(() => Get<Label>(form, "stateTitle").Text == "还没有找到存档");
-                Assert.Equal(0, Get<ComboBox>(form, "files").Items.Count);
+                Assert.Empty(Get<ComboBox>(form, "files").Items);
             }
         }
 
