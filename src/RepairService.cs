@@ -59,11 +59,11 @@ namespace PBZSaveTool
         }
 
         /// <summary>
-        /// Appends only the missing dialogue ids; every other value of the slot stays as it was.
+        /// Appends only the missing dialogue ids; every other value of the slot stays as it was. Only
+        /// for a slot that Analyze finds NeedsRepair.
         /// </summary>
         public static string Repair(string slotJson)
         {
-            if (Analyze(slotJson).State != RepairState.NeedsRepair) throw new InvalidOperationException("该进度不需要或无法补写前置对话。");
             Dictionary<string, object> slot = ParseObject(slotJson);
             List<object> finished = new List<object>(List(slot, FinishedDialoguesKey));
             foreach (string id in Missing(finished.ToArray())) finished.Add(id);
