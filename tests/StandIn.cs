@@ -8,7 +8,8 @@ namespace PBZSaveTool.Tests
     /// <summary>
     /// A fresh data folder for one test: LocalApplicationData points into it (Mono reads
     /// XDG_DATA_HOME), so discovery, settings and default backups see only what the test puts
-    /// there; xunit.runner.json therefore runs the tests one at a time. Saves are written by the stand-in game from the sample records in stubs/saves.
+    /// there; xunit.runner.json therefore runs the tests one at a time. Saves are written by the
+    /// stand-in game from the sample records in stubs/saves.
     /// </summary>
     internal sealed class Sandbox : IDisposable
     {
