@@ -19,7 +19,7 @@ namespace PBZSaveTool.Tests
             using (Sandbox box = new Sandbox())
             {
                 string older = box.WriteSampleSave("data/ProjectPBZ/Saved/SaveGames/1/PBZSaveGame.sav");
-                string newer = box.WriteSampleSave("data/PhantomBladeZero/Saved/SaveGames/2/PBZSaveGame.sav");
+                string newer = box.WriteSampleSave("data/PBZ/Saved/SaveGames/2/PBZSaveGame.sav");
                 box.WriteSampleSave("data/ProjectPBZ/Saved/SaveGames/Backups/3/PBZSaveGame.sav");
                 string copied = box.WriteSampleSave("data/ProjectPBZ/Saved/SaveGames/4/PBZSaveGame.sav");
                 File.WriteAllText(Path.Combine(Path.GetDirectoryName(copied), "manifest.json"), "{}");
