@@ -142,7 +142,7 @@ namespace PBZSaveTool.Codec
             // Chunks are written in their old file order, and each offset is the running total.
             // This keeps the data area contiguous, as Load requires.
             ordered.Sort(delegate(Entry a, Entry b) { return a.Offset.CompareTo(b.Offset); });
-            using (MemoryStream records = new MemoryStream())
+            using (MemoryStream sealedRecords = new MemoryStream())
             {
                 foreach (Entry entry in ordered)
                 {
@@ -162,9 +162,9 @@ namespace PBZSaveTool.Codec
                         rawSize = entry.RawSize;
                     }
                     PutI32(newIndex, entry.NumericPosition, rawSize);
-                    PutI32(newIndex, entry.NumericPosition + 4, checked((int)records.Length));
+                    PutI32(newIndex, entry.NumericPosition + 4, checked((int)sealedRecords.Length));
                     PutI32(newIndex, entry.NumericPosition + 8, encrypted.Length);
-                    records.Write(encrypted, 0, encrypted.Length);
+                    sealedRecords.Write(encrypted, 0, encrypted.Length);
                 }
                 byte[] encryptedIndex = Seal(newIndex);
                 byte[] outer = Slice(original, 0, 12);
@@ -175,8 +175,8 @@ namespace PBZSaveTool.Codec
                 {
                     output.Write(outer, 0, outer.Length);
                     output.Write(encryptedIndex, 0, encryptedIndex.Length);
-                    records.Position = 0;
-                    records.CopyTo(output);
+                    sealedRecords.Position = 0;
+                    sealedRecords.CopyTo(output);
                     if (output.Length > MaximumFileSize) throw new InvalidDataException("重建后的存档过大。");
                     return output.ToArray();
                 }
