@@ -157,7 +157,7 @@ public sealed class MainForm : Form {
     void ConfigureCombo(ComboBox combo) {
         combo.DrawMode = DrawMode.OwnerDrawFixed;
         combo.ItemHeight = 25;
-        combo.DrawItem += new DrawItemEventHandler(delegate(object sender, DrawItemEventArgs e) {
+        combo.DrawItem += delegate(object sender, DrawItemEventArgs e) {
             e.DrawBackground();
             // e.Index is -1 when the closed box has no selected item, so the current text is drawn
             // instead.
@@ -168,7 +168,7 @@ public sealed class MainForm : Form {
             // underline.
             TextRenderer.DrawText(e.Graphics, text, combo.Font, bounds, color, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             e.DrawFocusRectangle();
-        });
+        };
     }
 
     void ScanFiles() { Run(delegate { return DiscoveryService.FindCandidates(); }, delegate(List<SaveCandidate> found) {
@@ -341,7 +341,7 @@ public sealed class MainForm : Form {
     /// Below 1 MiB the size is shown in KB with one decimal, e.g. 512 bytes gives "0.5 KB".
     /// Otherwise it is shown in MB with two decimals, e.g. 1,583,350 bytes gives "1.51 MB".
     /// </summary>
-    static string FormatSize(long bytes) { if (bytes < 1024L * 1024L) { double kb = bytes / 1024D; return kb.ToString("0.0") + " KB"; } return (bytes / 1048576D).ToString("0.00") + " MB"; }
+    static string FormatSize(long bytes) { if (bytes < 1024L * 1024L) return (bytes / 1024D).ToString("0.0") + " KB"; return (bytes / 1048576D).ToString("0.00") + " MB"; }
     /// <summary>
     /// 8 and 10 are the lengths of "AutoSave" and "ManualSave", so "AutoSave3" becomes "自动存档 3".
     /// The match ignores case but the prefix length is the same.
