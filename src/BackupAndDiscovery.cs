@@ -41,7 +41,7 @@ namespace PBZSaveTool
         /// <summary>
         /// Process handles are disposed. Only the count is needed.
         /// </summary>
-        public static bool IsGameRunning() { var processes = System.Diagnostics.Process.GetProcessesByName("PBZ"); bool res = processes.Length > 0; foreach (var process in processes) process.Dispose(); return res; }
+        public static bool IsGameRunning() { var processes = System.Diagnostics.Process.GetProcessesByName("PBZ"); bool running = processes.Length > 0; foreach (var process in processes) process.Dispose(); return running; }
         public static void EnsureGameClosed() { if (IsGameRunning()) throw new InvalidOperationException("请先在游戏内保存并完全退出《影之刃零》，再执行写入或恢复。"); }
 
         public static SaveSnapshot ReadStableSnapshot(string savePath)

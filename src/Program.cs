@@ -231,8 +231,8 @@ public sealed class MainForm : Form {
     void ReadSelectedSlot() {
         if (loaded == null || SelectedSlot() == null) return;
         try {
-            string save = ToolService.Utf8.GetString(loaded.Container.GetPlain(SelectedSlot()));
-            analysis = RepairService.Analyze(save); SlotSummary summary = RepairService.GetSlotSummary(save);
+            string slotJson = ToolService.Utf8.GetString(loaded.Container.GetPlain(SelectedSlot()));
+            analysis = RepairService.Analyze(slotJson); SlotSummary summary = RepairService.GetSlotSummary(slotJson);
             slotDetails.Text = AreaName(summary.Area) + "    " + summary.SaveTime;
             switch (analysis.State) {
                 case RepairState.NeedsRepair: stateTitle.Text = "缺少前置对话，可以补写"; stateTitle.ForeColor = Color.FromArgb(164, 100, 22); break;
